@@ -1,6 +1,6 @@
 namespace RalleLor.CRIMS.Server
 {
-    public enum ClientType
+    public enum CRIMSClientType
     {
         Lane,
         CrimsNormal,
@@ -9,7 +9,7 @@ namespace RalleLor.CRIMS.Server
     }
 
     /// <summary>
-    /// A messaging-hub participant; Type holds an int, not a ClientType value.
+    /// A messaging-hub participant; Type holds an int, not a CRIMSClientType value.
     /// </summary>
     public class Client
     {

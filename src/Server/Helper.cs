@@ -177,10 +177,10 @@ namespace RalleLor.CRIMS.Server
 
                 // One file per hour, for example crims_server_05_03_2024 14.txt for 14:xx on that
                 // day.
-                string filePath = logPath + "\\crims_server_" + DateTime.Now.ToString("dd_MM_yyyy HH") + ".txt";
+                string filePath = Path.Combine(logPath, "crims_server_" + DateTime.Now.ToString("dd_MM_yyyy HH") + ".txt");
                 if (registeredClientCount == -1)
                 {
-                    filePath = logPath + "\\SLALog_" + DateTime.Now.ToString("dd_MM_yyyy HH") + ".txt";
+                    filePath = Path.Combine(logPath, "SLALog_" + DateTime.Now.ToString("dd_MM_yyyy HH") + ".txt");
                 }
 
                 if (!File.Exists(filePath))
