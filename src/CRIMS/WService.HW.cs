@@ -283,6 +283,19 @@ namespace CRIMS
         {
             try
             {
+                // A down opens a period of this lane and device; an up closes the open one.
+                List<RalleLor.CRIMS.Server.Helper.Parameter> parameters = new List<RalleLor.CRIMS.Server.Helper.Parameter>
+                {
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_PlazaId", Value = plazaId.ToString(), DbType = "int32" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_ProjectId", Value = projectId.ToString(), DbType = "int32" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_LaneId", Value = laneId.ToString(), DbType = "int32" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_SLAHardwareID", Value = hardwardId.ToString(), DbType = "int32" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_Description", Value = hardwareName, DbType = "string" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_IsDown", Value = isDown ? "1" : "0", DbType = "int32" }
+                };
+                RalleLor.CRIMS.Server.Helper.ExecuteSp("usp_SLAHardwareDowntime_Save", parameters);
+
+                RalleLor.CRIMS.Server.Helper.WriteLog(string.Format("Lane {0} -> {1} is {2}", laneId, hardwareName, isDown ? "down" : "up"), -1);
             }
             catch (Exception ex)
             {

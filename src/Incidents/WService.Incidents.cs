@@ -27,13 +27,11 @@ namespace RalleLor.CRIMS.Incidents
                 int shiftid = 0;
 
 
-                // Hour 8 gives none of the first two conditions, so 08:xx falls into shift 3 along
-                // with 16:00 to 23:59.
                 if (DateTime.Now.Hour < 8)
                 {
                     shiftid = 1;
                 }
-                else if (DateTime.Now.Hour > 8 && DateTime.Now.Hour < 16)
+                else if (DateTime.Now.Hour >= 8 && DateTime.Now.Hour < 16)
                 {
                     shiftid = 2;
                 }
