@@ -37,7 +37,7 @@ namespace Microsoft.AspNet.SignalR
     }
 
     /// <summary>
-    /// A new instance serves each call; the state of a client lives in its connection, not here.
+    /// A new instance serves each call; the caller's state comes with the call and goes back with its answer.
     /// </summary>
     public abstract class Hub<T> : IHub where T : class
     {
