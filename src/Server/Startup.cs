@@ -14,8 +14,8 @@ namespace RalleLor.CRIMS.Server
       // Accepts cross-origin requests from any origin for every route, including the hub.
       app.UseCors(CorsOptions.AllowAll);
       app.MapSignalR("/crims", new HubConfiguration());
-            // A null limit lifts the cap on incoming WebSocket message size for all hubs.
-            GlobalHost.Configuration.MaxIncomingWebSocketMessageSize = null;
+            // Caps an incoming WebSocket message at 64 KB for all hubs.
+            GlobalHost.Configuration.MaxIncomingWebSocketMessageSize = 64 * 1024;
         }
   }
 }
