@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what is missing, starts MariaDB, creates the database, builds and runs every test:
 # the hub's, the lane close/open and SLA tests (xunit), then the service's start and stop under
-# mono-service and its registration with installutil.
+# mono-service, a start on a taken port, and its registration with installutil.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -24,11 +24,16 @@ for i in $(seq 60); do
 	grep -qs "Crims server running at http://+:8080/" logs/crims_server_*.txt && break
 	sleep 1
 done
+# A second start finds the port taken: it fails, and the log says why.
+rc=0
+timeout 60 mono-service --debug -l:"$lock.2" Server.exe || rc=$?
 kill -TERM "$service"
 wait "$service" || true
 grep -q "Crims server running at http://+:8080/" logs/crims_server_*.txt
 grep -q "Crims server stopped." logs/crims_server_*.txt
-echo "service: started and stopped under mono-service"
+[ "$rc" = 1 ]
+grep -q "Failed to start Crims server. Error: System" logs/crims_server_*.txt
+echo "service: started and stopped under mono-service, and a start on a taken port fails"
 
 mono /usr/lib/mono/4.5/installutil.exe Server.exe > install.out
 grep -q OnCommitted install.out

@@ -28,7 +28,7 @@ namespace RalleLor.CRIMS.Server
 
                 // The null check keeps a second monitor thread from starting when OnStart runs
                 // again in the same process.
-                if (ConfigurationManager.AppSettings["ActivateDowntimeMonitor"].ToString() == "1" && HardwareDowntime.objSLA == null)
+                if (ConfigurationManager.AppSettings["ActivateDowntimeMonitor"] == "1" && HardwareDowntime.objSLA == null)
                 {
                     HardwareDowntime.StartSLA();
                 }
@@ -37,9 +37,9 @@ namespace RalleLor.CRIMS.Server
             }
             catch(Exception e)
             {
-                // Only the InnerException is logged; for an exception without one, the logged text
-                // is empty.
-                Helper.WriteLog(string.Format("Failed to start Crims server. Error: {0}",e.InnerException));
+                // The whole exception is logged, inner ones included, and the start fails.
+                Helper.WriteLog(string.Format("Failed to start Crims server. Error: {0}",e));
+                throw;
             }
         }
 
