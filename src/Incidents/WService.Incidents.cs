@@ -152,8 +152,8 @@ namespace RalleLor.CRIMS.Incidents
                     }
                     else
                     {
-                        // Reached whenever the state did not call for a write, not just when a
-                        // connection fails.
+                        // Reached whenever the state did not call for a write; a failed query
+                        // throws instead.
                         CRIMS.Server.Helper.WriteLog("MySql Connection Down, Sql query=" + Query);
                     }
                 }

@@ -26,8 +26,7 @@ namespace RalleLor.CRIMS.Server
 
         /// <summary>
         /// Runs a stored procedure and returns its result sets. Any failure, including a bad
-        /// connection, is swallowed and gives back an empty or partly filled DataSet, so callers
-        /// cannot tell an error from no rows.
+        /// connection, is thrown on to the caller.
         /// </summary>
         public static DataSet ExecuteSp(string spName, List<Helper.Parameter> spParam = null)
         {
@@ -47,8 +46,7 @@ namespace RalleLor.CRIMS.Server
                             {
                                 MySqlDbType dbType = MySqlDbType.String;
                                 // Matched exactly against lower-case names after trimming; an
-                                // unmatched name stays String, and a null DbType throws into the
-                                // catch that swallows everything.
+                                // unmatched name stays String, and a null DbType throws.
                                 switch (param.DbType.ToString().Trim())
                                 {
                                     case "int16":
@@ -66,8 +64,8 @@ namespace RalleLor.CRIMS.Server
                                     case "date":
                                         dbType = MySqlDbType.Date;
                                         break;
-                                    // Only the spelling "doube" selects Double; "double" falls
-                                    // through to String.
+                                    // Both "double" and the spelling "doube" select Double.
+                                    case "double":
                                     case "doube":
                                         dbType = MySqlDbType.Double;
                                         break;
@@ -95,13 +93,14 @@ namespace RalleLor.CRIMS.Server
             }
             catch (Exception)
             {
+                throw;
             }
             return ds;
         }
 
         /// <summary>
         /// The query runs as raw text with no parameters; the type argument is never read. Errors
-        /// are logged and an empty table is returned.
+        /// are logged and thrown on to the caller.
         /// </summary>
         public static DataTable GetDataTableByQuery(string query, int type = 0)
         {
@@ -123,12 +122,13 @@ namespace RalleLor.CRIMS.Server
             catch (Exception ex)
             {
                 WriteLog("GetDataTable. Error=" + ex.ToString());
+                throw;
             }
             return dt;
         }
 
         /// <summary>
-        /// Callers cannot tell a failure from an empty result; both return a table with no rows.
+        /// A failure is logged and thrown on to the caller, so it is not taken for an empty result.
         /// Commands that return no rows, such as INSERT or UPDATE, also run through this method.
         /// </summary>
         public static DataTable GetDataTableByParameterizedQuery(string query, params MySqlParameter[] parameters)
@@ -153,6 +153,7 @@ namespace RalleLor.CRIMS.Server
             catch (Exception ex)
             {
                 WriteLog("GetDataTable. Error=" + ex.ToString());
+                throw;
             }
             return dt;
         }
