@@ -8,10 +8,9 @@ namespace CRIMS
     public class HardwareDowntime
     {
         /// <summary>
-        /// Never used for locking: the lists here are read by the monitor thread with no
-        /// synchronization.
+        /// Guards objHardwareStatusFromLanes, which hub calls fill while the monitor thread reads it.
         /// </summary>
-        private static readonly object _object = new object();
+        public static readonly object _object = new object();
         /// <summary>
         /// Sleep time in milliseconds between monitoring passes.
         /// </summary>
@@ -70,7 +69,7 @@ namespace CRIMS
 
         /// <summary>
         /// Runs forever on a background thread, so it ends when the process ends. Any exception
-        /// cuts short the rest of that pass, which then waits and tries again.
+        /// is logged and cuts short the rest of that pass, which then waits and tries again.
         /// </summary>
         private static void MonitoringDowntime()
         {
@@ -80,7 +79,11 @@ namespace CRIMS
                 {
                     foreach (Hardware lh in objHardwareList)
                     {
-                        HardwareStatusFromLane hwSts = objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(lh.LaneId)).FirstOrDefault();
+                        HardwareStatusFromLane hwSts;
+                        lock (_object)
+                        {
+                            hwSts = objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(lh.LaneId)).FirstOrDefault();
+                        }
 
                         if(hwSts!= null)
                         {
@@ -174,9 +177,9 @@ namespace CRIMS
                     }
                     
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    RalleLor.CRIMS.Server.Helper.WriteLog("Failed in MonitoringDowntime(). Error: " + ex.Message);
                 }
                 Thread.Sleep(checkHardwareDowntime);
             }
@@ -253,12 +256,12 @@ namespace CRIMS
                                     case 25: objHardware.WIM = objStatus; break;
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
-                                // A bad row stops reading the remaining hardware for this lane;
-                                // properties not yet set stay null, and the monitor loop then
-                                // throws when it reaches them.
-                                break;
+                                // A bad row is logged and skipped; only its own device stays
+                                // null, and the monitor loop then throws when it reaches it.
+                                RalleLor.CRIMS.Server.Helper.WriteLog("Failed in GetHardware(). Error: " + ex.Message);
+                                continue;
                             }
                         }
 

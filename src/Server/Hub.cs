@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
+using System.Runtime.CompilerServices;
 using CRIMS;
 using RalleLor.CRIMS.Incidents;
 using System.Configuration;
@@ -26,6 +27,8 @@ namespace RalleLor.CRIMS.Server
                 {
                     NotifyCRIMSStatusToLanes("0/" + clientId);
                 }
+                Client c = new Client();
+                clientList.TryRemove(clientId, out c);
                 Helper.WriteLog("<> " + clientId + " disconnected [" + clientList.Count + "]");
             }
 
@@ -59,7 +62,7 @@ namespace RalleLor.CRIMS.Server
 
         static int Configlanedowntime = ConfigurationManager.AppSettings["Configlanedowntime"] == null ? 2 : Convert.ToInt32(ConfigurationManager.AppSettings["Configlanedowntime"]);
 
-        static bool ActivateDowntimeMonitor = ConfigurationManager.AppSettings["ActivateDowntimeMonitor"].ToString() == "1" ? true : false;
+        static bool ActivateDowntimeMonitor = ConfigurationManager.AppSettings["ActivateDowntimeMonitor"] == "1" ? true : false;
 
         public List<Client> Login(string client, int clientType = 0)
         {
@@ -146,7 +149,7 @@ namespace RalleLor.CRIMS.Server
         //notify lane or AVC crims service status
         private void NotifyCRIMSStatusToLanes(string isUp)
         {
-            var lanes = clientList.Where(c => c.Value.Type != (int)CRIMSClientType.Lane).ToList();
+            var lanes = clientList.Where(c => c.Value.Type == (int)CRIMSClientType.Lane).ToList();
 
             foreach (var lane in lanes)
             {
@@ -246,30 +249,36 @@ namespace RalleLor.CRIMS.Server
             {
 
                 var laneId = Convert.ToInt32(eventData.Split('/')[0]);
-                var dtimeStatus66 = HardwareDowntime.objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(laneId))
-               .FirstOrDefault();
+                lock (HardwareDowntime._object)
+                {
+                    var dtimeStatus66 = HardwareDowntime.objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(laneId))
+                   .FirstOrDefault();
 
-                if (dtimeStatus66 != null)
-                {
-                    dtimeStatus66.UpdateTime = DateTime.Now;
-                    if (isDataFromLane.Equals(true))
-                        dtimeStatus66.DataFromLane = eventData;
-                    else
-                        dtimeStatus66.DataFromAvc = eventData;
-                }
-                else
-                {
-                    var newItem = new HardwareStatusFromLane
+                    if (dtimeStatus66 != null)
                     {
-                        LaneId = laneId,
-                        UpdateTime = DateTime.Now,
-                        DataFromLane = isDataFromLane.Equals(true) ? eventData : "",
-                        DataFromAvc = isDataFromLane.Equals(false) ? eventData : ""
-                    };
-                    HardwareDowntime.objHardwareStatusFromLanes.Add(newItem);
+                        dtimeStatus66.UpdateTime = DateTime.Now;
+                        if (isDataFromLane.Equals(true))
+                            dtimeStatus66.DataFromLane = eventData;
+                        else
+                            dtimeStatus66.DataFromAvc = eventData;
+                    }
+                    else
+                    {
+                        var newItem = new HardwareStatusFromLane
+                        {
+                            LaneId = laneId,
+                            UpdateTime = DateTime.Now,
+                            DataFromLane = isDataFromLane.Equals(true) ? eventData : "",
+                            DataFromAvc = isDataFromLane.Equals(false) ? eventData : ""
+                        };
+                        HardwareDowntime.objHardwareStatusFromLanes.Add(newItem);
+                    }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Helper.WriteLog("AddToDowntimeQueue Error: " + ex.Message);
+            }
         }
 
         //added new handling if any lanes hardware downtime
@@ -279,30 +288,33 @@ namespace RalleLor.CRIMS.Server
             {
                 int laneId = Convert.ToInt32(eventData.Split('/')[0]);
 
-                var downtimestatus = downtimeStatusFromLanes.Where(x => x.laneid.Equals(laneId)).FirstOrDefault();
+                lock (downtimeStatusFromLanes)
+                {
+                    var downtimestatus = downtimeStatusFromLanes.Where(x => x.laneid.Equals(laneId)).FirstOrDefault();
 
 
-                if (downtimestatus != null)
-                {
-                    /*If Status is True for lane downtime then update the time*/
-                    if (downtimestatus.status.Equals(true))
+                    if (downtimestatus != null)
                     {
-                        downtimestatus.time = DateTime.Now;
+                        /*If Status is True for lane downtime then update the time*/
+                        if (downtimestatus.status.Equals(true))
+                        {
+                            downtimestatus.time = DateTime.Now;
+                        }
+                        /*If Status FALSE then open the lane again*/
+                        else if (downtimestatus.status.Equals(false))
+                        {
+                            downtimestatus.time = DateTime.Now;
+                            downtimestatus.status = true;
+                            bool updatestatus = IncidentEntry.InsertIncident("Lane Open", downtimestatus.laneid.ToString(), (int)CRIMSIncidents.SystemRecovery);
+                            bool updatestatus1 = IncidentEntry.InsertIncident("Lane Open", "1", (int)CRIMSIncidents.AdminPerformAction, false, 0, downtimestatus.laneid.ToString());
+                        }
                     }
-                    /*If Status FALSE then open the lane again*/
-                    else if (downtimestatus.status.Equals(false))
+                    else //Then add new item to the list
                     {
-                        downtimestatus.time = DateTime.Now;
-                        downtimestatus.status = true;
-                        bool updatestatus = IncidentEntry.InsertIncident("Lane Open", downtimestatus.laneid.ToString(), (int)CRIMSIncidents.SystemRecovery);
-                        bool updatestatus1 = IncidentEntry.InsertIncident("Lane Open", "1", (int)CRIMSIncidents.AdminPerformAction, false, 0, downtimestatus.laneid.ToString());
+                        /*First item to add the list when the lane offline on the first right
+                         *Default status true*/
+                        downtimeStatusFromLanes.Add(new lanedowntime { laneid = laneId, status = true, time = DateTime.Now });
                     }
-                }
-                else //Then add new item to the list
-                {
-                    /*First item to add the list when the lane offline on the first right
-                     *Default status true*/
-                    downtimeStatusFromLanes.Add(new lanedowntime { laneid = laneId, status = true, time = DateTime.Now });
                 }
             }
             
@@ -315,6 +327,7 @@ namespace RalleLor.CRIMS.Server
         public static List<global::CRIMS.lanedowntime> downtimeStatusFromLanes = new List<global::CRIMS.lanedowntime>();
 
         #region plain lane downtime detection
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void ThreadDowntime()
         {
             try
@@ -339,19 +352,22 @@ namespace RalleLor.CRIMS.Server
             {
                 try
                 {
-                    foreach (lanedowntime obj in downtimeStatusFromLanes)
+                    lock (downtimeStatusFromLanes)
                     {
-                        if (obj.status.Equals(true))
+                        foreach (lanedowntime obj in downtimeStatusFromLanes)
                         {
-                            if ((DateTime.Now - obj.time).TotalMinutes > Configlanedowntime)
+                            if (obj.status.Equals(true))
                             {
-                                bool updatestatus = IncidentEntry.InsertIncident("Lane Close", obj.laneid.ToString(), (int)CRIMSIncidents.SystemFault);
-                                bool updatestatus1 = IncidentEntry.InsertIncident("Lane Close", "1", (int)CRIMSIncidents.AdminPerformAction, true, 0, obj.laneid.ToString());
-                                
-                                obj.status = false;
+                                if ((DateTime.Now - obj.time).TotalMinutes > Configlanedowntime)
+                                {
+                                    bool updatestatus = IncidentEntry.InsertIncident("Lane Close", obj.laneid.ToString(), (int)CRIMSIncidents.SystemFault);
+                                    bool updatestatus1 = IncidentEntry.InsertIncident("Lane Close", "1", (int)CRIMSIncidents.AdminPerformAction, true, 0, obj.laneid.ToString());
+                                    
+                                    obj.status = false;
+                                }
                             }
-                        }
 
+                        }
                     }
 
                 }

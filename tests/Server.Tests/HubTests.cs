@@ -80,17 +80,17 @@ namespace RalleLor.CRIMS.Server.Tests
         }
 
         [Fact]
-        public void CrimsUserUpAndDownReachTheClientsThatAreNotLanes()
+        public void CrimsUserUpAndDownReachTheLanes()
         {
-            using (TestClient desk = new TestClient(url))
+            using (TestClient lane = new TestClient(url))
             using (TestClient crims = new TestClient(url))
             {
-                desk.Call<List<Client>>("Login", "desk-crims", (int)CRIMSClientType.CrimsNormal);
+                lane.Call<List<Client>>("Login", "lane-crims", (int)CRIMSClientType.Lane);
                 crims.Call<List<Client>>("Login", "crimsUser/7", (int)CRIMSClientType.CrimsHost);
-                Assert.True(desk.Got("crimsUser 2/crimsUser/7 " + (int)MessageType.UpdateCrimsUpDown));
+                Assert.True(lane.Got("crimsUser 2/crimsUser/7 " + (int)MessageType.UpdateCrimsUpDown));
 
                 crims.Call("Logout");
-                Assert.True(desk.Got("crimsUser 0/crimsUser/7 " + (int)MessageType.UpdateCrimsUpDown));
+                Assert.True(lane.Got("crimsUser 0/crimsUser/7 " + (int)MessageType.UpdateCrimsUpDown));
             }
         }
 
