@@ -10,7 +10,7 @@ namespace CRIMS
         /// <summary>
         /// Guards objHardwareStatusFromLanes, which hub calls fill while the monitor thread reads it.
         /// </summary>
-        public static readonly object _object = new object();
+        public static readonly object statusLock = new object();
         /// <summary>
         /// Sleep time in milliseconds between monitoring passes.
         /// </summary>
@@ -80,7 +80,7 @@ namespace CRIMS
                     foreach (Hardware lh in objHardwareList)
                     {
                         HardwareStatusFromLane hwSts;
-                        lock (_object)
+                        lock (statusLock)
                         {
                             hwSts = objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(lh.LaneId)).FirstOrDefault();
                         }
@@ -98,19 +98,19 @@ namespace CRIMS
                                     // Marks the lane down when its latest report is more than
                                     // UpdateDowntimeEvery minutes older than the last check made
                                     // by this loop. Otherwise the refresh time moves forward.
-                                    if (hwSts.UpdateTime < lh.TCL.Upatetime.AddMinutes(-UpdateDowntimeEvery))
+                                    if (hwSts.UpdateTime < lh.TCL.UpdateTime.AddMinutes(-UpdateDowntimeEvery))
                                        {
                                             SaveOrUpdate(lh.LaneId, lh.TCL.HardwareId, lh.TCL.Description, true);
                                             lh.TCL.IsDown = true;
                                         }
                                         else
-                                            lh.TCL.Upatetime = DateTime.Now;
+                                            lh.TCL.UpdateTime = DateTime.Now;
                                 }
-                                else if (lh.TCL.IsDown.Equals(true) && hwSts.UpdateTime > lh.TCL.Upatetime)
+                                else if (lh.TCL.IsDown.Equals(true) && hwSts.UpdateTime > lh.TCL.UpdateTime)
                                 {
                                     SaveOrUpdate(lh.LaneId, lh.TCL.HardwareId, lh.TCL.Description, false);
                                     lh.TCL.IsDown = false;
-                                    lh.TCL.Upatetime = DateTime.Now;
+                                    lh.TCL.UpdateTime = DateTime.Now;
                                 }
 
                                 // Lane devices are checked only while the lane controller is up;
@@ -157,7 +157,7 @@ namespace CRIMS
                                 {
                                     SaveOrUpdate(lh.LaneId, lh.TCL.HardwareId, lh.TCL.Description, true);
                                     lh.TCL.IsDown = true;
-                                    lh.TCL.Upatetime = DateTime.Now;
+                                    lh.TCL.UpdateTime = DateTime.Now;
                                 }
                             }
                             
@@ -167,11 +167,11 @@ namespace CRIMS
                             // With no report ever received, the lane is marked down once
                             // UpdateDowntimeEvery minutes pass after loading or after the last
                             // change.
-                            if (lh.TCL.IsDown.Equals(false) && lh.TCL.Upatetime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
+                            if (lh.TCL.IsDown.Equals(false) && lh.TCL.UpdateTime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
                             {
                                 SaveOrUpdate(lh.LaneId, lh.TCL.HardwareId, lh.TCL.Description, true);
                                 lh.TCL.IsDown = true;
-                                lh.TCL.Upatetime = DateTime.Now;
+                                lh.TCL.UpdateTime = DateTime.Now;
                             }
                         }
                     }
@@ -224,7 +224,7 @@ namespace CRIMS
                                     IsCritical = (bool)h["IsCritical"],
                                     IOType = h["HType"].ToString(),
                                     DefaultState = (bool)h["DefaultState"],
-                                    Upatetime = DateTime.Now
+                                    UpdateTime = DateTime.Now
                                 };
 
                                 switch (id)
@@ -282,7 +282,7 @@ namespace CRIMS
             }
         }
 
-        private static void SaveOrUpdate(int laneId, int hardwardId, string hardwareName, bool isDown, bool isInput = false)
+        private static void SaveOrUpdate(int laneId, int hardwareId, string hardwareName, bool isDown, bool isInput = false)
         {
             try
             {
@@ -292,7 +292,7 @@ namespace CRIMS
                     new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_PlazaId", Value = plazaId.ToString(), DbType = "int32" },
                     new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_ProjectId", Value = projectId.ToString(), DbType = "int32" },
                     new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_LaneId", Value = laneId.ToString(), DbType = "int32" },
-                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_SLAHardwareID", Value = hardwardId.ToString(), DbType = "int32" },
+                    new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_SLAHardwareID", Value = hardwareId.ToString(), DbType = "int32" },
                     new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_Description", Value = hardwareName, DbType = "string" },
                     new RalleLor.CRIMS.Server.Helper.Parameter { Param = "p_IsDown", Value = isDown ? "1" : "0", DbType = "int32" }
                 };
@@ -313,19 +313,19 @@ namespace CRIMS
             {
                 bool currentState = IsDown(currentStatus);
                 if (currentState.Equals(false))
-                    obj.Upatetime = DateTime.Now;
+                    obj.UpdateTime = DateTime.Now;
 
                 // An output device changes state only after a mismatch lasting more than
                 // UpdateDowntimeEvery minutes without a healthy reading. Example: with a value of
                 // 5, a failure that began at 10:00 is recorded on the first pass after 10:05.
                 if (currentState != obj.IsDown)
                 {
-                    if (obj.IsDown.Equals(false) && obj.Upatetime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
+                    if (obj.IsDown.Equals(false) && obj.UpdateTime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
                     {
                         obj.IsDown = true;
                         SaveOrUpdate(laneId, obj.HardwareId, obj.Description, true);
                     }
-                    else if (obj.IsDown.Equals(true) && obj.Upatetime > lastReceivedTime)
+                    else if (obj.IsDown.Equals(true) && obj.UpdateTime > lastReceivedTime)
                     {
                         obj.IsDown = false;
                         SaveOrUpdate(laneId, obj.HardwareId, obj.Description, false);
@@ -350,17 +350,17 @@ namespace CRIMS
                 // For input sensors, a reading that equals DefaultState counts as healthy and
                 // refreshes the time.
                 if (obj.DefaultState.Equals(IsSensorHigh(currentStatus)))
-                    obj.Upatetime = DateTime.Now;
+                    obj.UpdateTime = DateTime.Now;
 
                 // A sensor with no healthy reading for more than UpdateDowntimeEvery minutes is
                 // marked down. Example: with a value of 5, a sensor last healthy at 10:00 is
                 // marked down on the first pass after 10:05.
-                if (obj.IsDown.Equals(false) && obj.Upatetime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
+                if (obj.IsDown.Equals(false) && obj.UpdateTime < DateTime.Now.AddMinutes(-UpdateDowntimeEvery))
                 {
                     SaveOrUpdate(laneId, obj.HardwareId, obj.Description, true);
                     obj.IsDown = true;
                 }
-                else if (obj.IsDown.Equals(true) && obj.Upatetime > lastReceivedTime)
+                else if (obj.IsDown.Equals(true) && obj.UpdateTime > lastReceivedTime)
                 {
                     SaveOrUpdate(laneId, obj.HardwareId, obj.Description, false);
                     obj.IsDown = false;
@@ -467,7 +467,7 @@ namespace CRIMS
         public int HardwareId { get; set; }
         public string Description { get; set; }
         public bool IsDown { get; set; }
-        public DateTime Upatetime { get; set; }
+        public DateTime UpdateTime { get; set; }
         public bool IsCritical { get; set; }
         public string IOType { get; set; }
         public bool DefaultState { get; set; }

@@ -55,11 +55,11 @@ namespace RalleLor.CRIMS.Incidents
                 // written.
                 if (status > 0)
                 {
-                    DataTable dt3 = CRIMS.Server.Helper.GetDataTableByParameterizedQuery("select ifnull(Status,0) as Status,LIncidentID from laneincidents where LIncidentID=" + incidentid.ToString() + " and LaneID= @LaneID order by IDateTime desc limit 1;",
+                    DataTable dt = CRIMS.Server.Helper.GetDataTableByParameterizedQuery("select ifnull(Status,0) as Status,LIncidentID from laneincidents where LIncidentID=" + incidentid.ToString() + " and LaneID= @LaneID order by IDateTime desc limit 1;",
                         new MySqlParameter("@LaneID", laneid));
-                    if (dt3 != null && dt3.Rows.Count > 0)
+                    if (dt != null && dt.Rows.Count > 0)
                     {
-                        if (Convert.ToInt32(dt3.Rows[0].ItemArray[0]).Equals(status))
+                        if (Convert.ToInt32(dt.Rows[0].ItemArray[0]).Equals(status))
                             Query = "";  //Skip Insert
                     }
                 }
@@ -110,14 +110,14 @@ namespace RalleLor.CRIMS.Incidents
                     MySqlParameter[] parameters = new MySqlParameter[0];
 
                     // Reads only the lane's newest fault row, found by latest DownTime.
-                    DataTable dt3 = CRIMS.Server.Helper.GetDataTableByParameterizedQuery("select FaultNumber,UpTime,DownTime from lanehardwaredowntime where LIncidentID=" + incidentid.ToString() + " and LaneID= @LaneID order by DownTime desc limit 1;",
+                    DataTable dt = CRIMS.Server.Helper.GetDataTableByParameterizedQuery("select FaultNumber,UpTime,DownTime from lanehardwaredowntime where LIncidentID=" + incidentid.ToString() + " and LaneID= @LaneID order by DownTime desc limit 1;",
                         new MySqlParameter("@LaneID", laneid));
 
-                    if (dt3 != null && dt3.Rows.Count > 0)
+                    if (dt != null && dt.Rows.Count > 0)
                     {
-                        string faultNumber = Convert.ToString(dt3.Rows[0].ItemArray[0]); 
-                        string upTime = Convert.ToString(dt3.Rows[0].ItemArray[1]); 
-                        string downTime = Convert.ToString(dt3.Rows[0].ItemArray[2]);
+                        string faultNumber = Convert.ToString(dt.Rows[0].ItemArray[0]); 
+                        string upTime = Convert.ToString(dt.Rows[0].ItemArray[1]); 
+                        string downTime = Convert.ToString(dt.Rows[0].ItemArray[2]);
 
                         // Convert.ToString turns a DBNull UpTime into an empty string, so a length
                         // of zero means the fault is still open.

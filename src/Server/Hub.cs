@@ -167,7 +167,7 @@ namespace RalleLor.CRIMS.Server
             }
         }
 
-        public void UnicastTextMessage(string recepient, string eventData, int notifyType)
+        public void UnicastTextMessage(string recipient, string eventData, int notifyType)
         {
             var sender = Clients.CallerState.UserName;
 
@@ -222,7 +222,7 @@ namespace RalleLor.CRIMS.Server
                             break;
                         case (int)MessageType.UpdateCrimsUpDown:
                             var unicastClient = new Client();
-                            clientList.TryGetValue(recepient, out unicastClient);
+                            clientList.TryGetValue(recipient, out unicastClient);
 
                             Clients.Client(unicastClient.ID).UnicastTextMessage(sender, eventData, notifyType);
                             break;
@@ -249,18 +249,18 @@ namespace RalleLor.CRIMS.Server
             {
 
                 var laneId = Convert.ToInt32(eventData.Split('/')[0]);
-                lock (HardwareDowntime._object)
+                lock (HardwareDowntime.statusLock)
                 {
-                    var dtimeStatus66 = HardwareDowntime.objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(laneId))
+                    var laneStatus = HardwareDowntime.objHardwareStatusFromLanes.Where(x => x.LaneId.Equals(laneId))
                    .FirstOrDefault();
 
-                    if (dtimeStatus66 != null)
+                    if (laneStatus != null)
                     {
-                        dtimeStatus66.UpdateTime = DateTime.Now;
+                        laneStatus.UpdateTime = DateTime.Now;
                         if (isDataFromLane.Equals(true))
-                            dtimeStatus66.DataFromLane = eventData;
+                            laneStatus.DataFromLane = eventData;
                         else
-                            dtimeStatus66.DataFromAvc = eventData;
+                            laneStatus.DataFromAvc = eventData;
                     }
                     else
                     {
