@@ -45,7 +45,7 @@ namespace RalleLor.CRIMS.Incidents
                 // Example: 2024-03-05 14:07:09, plaza 1, lane "3" gives 240305140709 + 1 + 03 + 04
                 // = "2403051407091" followed by "0304". Two calls for the same lane within one
                 // second produce the same number.
-                string Laneincidentnumber = DateTime.Now.ToString("yyMMddHHmmss") + Plazaid.ToString() + laneid.ToString().PadLeft(2, '0') + incidentid.ToString().PadLeft(2, '0');
+                string Laneincidentnumber = DateTime.Now.ToString("yyMMddHHmmss") + Plazaid.ToString() + laneid.PadLeft(2, '0') + incidentid.ToString().PadLeft(2, '0');
                 string Query = "INSERT INTO laneincidents (ProjectID,PlazaID,LaneIncidentNumber,LaneID,LIncidentID,IDateTime,ShiftID,Detail,IsCentralUpdate,Status)" +
                     "VALUES(@ProjectID,@PlazaID,@LaneIncidentNumber,@LaneID,@LIncidentID,@IDateTime," +
                     "@ShiftID,@Detail,'0',@Status) ON DUPLICATE KEY UPDATE Detail=@Detail;";
@@ -65,7 +65,7 @@ namespace RalleLor.CRIMS.Incidents
                 }
                 if (Query.Length > 0)
                 {
-                    DataTable dt1 = CRIMS.Server.Helper.GetDataTableByParameterizedQuery(Query,
+                    CRIMS.Server.Helper.GetDataTableByParameterizedQuery(Query,
                         new MySqlParameter("@ProjectID", Projectid.ToString()),
                         new MySqlParameter("@PlazaID", Plazaid.ToString()),
                         new MySqlParameter("@LaneIncidentNumber", Laneincidentnumber),
@@ -104,7 +104,7 @@ namespace RalleLor.CRIMS.Incidents
 
                     // Unlike the other overload, the incident id is padded to three digits here,
                     // e.g. 004.
-                    string Laneincidentnumber = DateTime.Now.ToString("yyMMddHHmmss") + Plazaid.ToString() + laneid.ToString().PadLeft(2, '0') + incidentid.ToString().PadLeft(3, '0');
+                    string Laneincidentnumber = DateTime.Now.ToString("yyMMddHHmmss") + Plazaid.ToString() + laneid.PadLeft(2, '0') + incidentid.ToString().PadLeft(3, '0');
 
                     string Query = "";
                     MySqlParameter[] parameters = new MySqlParameter[0];
@@ -121,7 +121,7 @@ namespace RalleLor.CRIMS.Incidents
 
                         // Convert.ToString turns a DBNull UpTime into an empty string, so a length
                         // of zero means the fault is still open.
-                        if (IsDown.Equals(false) && downTime.Length > 0 && upTime.ToString().Length.Equals(0)) //IsDown=0 && DownTime is not null && UpTime is null
+                        if (IsDown.Equals(false) && downTime.Length > 0 && upTime.Length.Equals(0)) //IsDown=0 && DownTime is not null && UpTime is null
                         {
                             CRIMS.Server.Helper.WriteLog("Data Fetched. FaultNumber = "+faultNumber+", DownTime="+downTime );
                             Query = "UPDATE lanehardwaredowntime set UpTime='" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',Status=2,IsTfd=0 where FaultNumber=@FaultNumber;";
@@ -147,7 +147,7 @@ namespace RalleLor.CRIMS.Incidents
 
                     if (Query.Length > 0)
                     {
-                        DataTable dt1 = CRIMS.Server.Helper.GetDataTableByParameterizedQuery(Query, parameters);
+                        CRIMS.Server.Helper.GetDataTableByParameterizedQuery(Query, parameters);
 
                     }
                     else
@@ -161,10 +161,6 @@ namespace RalleLor.CRIMS.Incidents
             catch (Exception ex)
             {
                 CRIMS.Server.Helper.WriteLog("InsertIncident(IncidentID=" + incidentid.ToString() + ") Error= " + ex.ToString());
-            }
-            finally
-            {
-
             }
 
             return false;

@@ -47,7 +47,7 @@ namespace RalleLor.CRIMS.Server
                                 MySqlDbType dbType = MySqlDbType.String;
                                 // Matched exactly against lower-case names after trimming; an
                                 // unmatched name stays String, and a null DbType throws.
-                                switch (param.DbType.ToString().Trim())
+                                switch (param.DbType.Trim())
                                 {
                                     case "int16":
                                         dbType = MySqlDbType.Int16;

@@ -27,8 +27,7 @@ namespace RalleLor.CRIMS.Server
                 {
                     NotifyCRIMSStatusToLanes("0/" + clientId);
                 }
-                Client c = new Client();
-                clientList.TryRemove(clientId, out c);
+                clientList.TryRemove(clientId, out _);
                 Helper.WriteLog("<> " + clientId + " disconnected [" + clientList.Count + "]");
             }
 
@@ -62,7 +61,7 @@ namespace RalleLor.CRIMS.Server
 
         static int Configlanedowntime = ConfigurationManager.AppSettings["Configlanedowntime"] == null ? 2 : Convert.ToInt32(ConfigurationManager.AppSettings["Configlanedowntime"]);
 
-        static bool ActivateDowntimeMonitor = ConfigurationManager.AppSettings["ActivateDowntimeMonitor"] == "1" ? true : false;
+        static bool ActivateDowntimeMonitor = ConfigurationManager.AppSettings["ActivateDowntimeMonitor"] == "1";
 
         public List<Client> Login(string client, int clientType = 0)
         {
@@ -109,8 +108,7 @@ namespace RalleLor.CRIMS.Server
                 if (name.Split('/')[0] == "crimsUser")
                     NotifyCRIMSStatusToLanes("0/" + name);
 
-                Client c = new Client();
-                clientList.TryRemove(name, out c);
+                clientList.TryRemove(name, out _);
 
                 Clients.Others.ParticipantLogout(name);
                 Helper.WriteLog("-- " + name + " unregistered [" + clientList.Count + "]");
@@ -133,8 +131,7 @@ namespace RalleLor.CRIMS.Server
                     if (name.Split('/')[0] == "crimsUser")
                         NotifyCRIMSStatusToLanes("0/" + name);
 
-                    Client c = new Client();
-                    clientList.TryRemove(name, out c);
+                    clientList.TryRemove(name, out Client _);
 
                     Clients.Others.ParticipantLogout(name);
                     Helper.WriteLog("-- " + name + " unregistered [" + clientList.Count + "]");
@@ -155,8 +152,7 @@ namespace RalleLor.CRIMS.Server
             {
                 try
                 {
-                    var laneunicast = new Client();
-                    clientList.TryGetValue(lane.Value.Name, out laneunicast);
+                    clientList.TryGetValue(lane.Value.Name, out Client laneunicast);
 
                     Clients.Client(laneunicast.ID).UnicastTextMessage("crimsUser", isUp, (int)MessageType.UpdateCrimsUpDown);
 
@@ -185,8 +181,7 @@ namespace RalleLor.CRIMS.Server
                             var clientData = clientList.Where(c => c.Value.Type == (int)CRIMSClientType.Lane).ToList(); //Also send message to Lane
                             foreach (var client in clientData)
                             {
-                                Client laneunicast = new Client();
-                                clientList.TryGetValue(client.Value.Name, out laneunicast);
+                                clientList.TryGetValue(client.Value.Name, out Client laneunicast);
                                 Clients.Client(laneunicast.ID).UnicastTextMessage(sender, eventData, notifyType);
                             }
                             if (notifyType.Equals((int)MessageType.Reset))
@@ -210,9 +205,8 @@ namespace RalleLor.CRIMS.Server
                             }
                             break;
                         case (int)MessageType.GetDriverList: //10
-                            var driver = new Client();
-                            string driverlaneid = eventData.Split('/')[1].ToString();
-                            clientList.TryGetValue("lane-" + driverlaneid, out driver);
+                            string driverlaneid = eventData.Split('/')[1];
+                            clientList.TryGetValue("lane-" + driverlaneid, out Client driver);
 
                             if (driver != null)
                             {
@@ -221,8 +215,7 @@ namespace RalleLor.CRIMS.Server
                             Helper.WriteLog("Response lane request: " + eventData);
                             break;
                         case (int)MessageType.UpdateCrimsUpDown:
-                            var unicastClient = new Client();
-                            clientList.TryGetValue(recipient, out unicastClient);
+                            clientList.TryGetValue(recipient, out Client unicastClient);
 
                             Clients.Client(unicastClient.ID).UnicastTextMessage(sender, eventData, notifyType);
                             break;
@@ -305,8 +298,8 @@ namespace RalleLor.CRIMS.Server
                         {
                             downtimestatus.time = DateTime.Now;
                             downtimestatus.status = true;
-                            bool updatestatus = IncidentEntry.InsertIncident("Lane Open", downtimestatus.laneid.ToString(), (int)CRIMSIncidents.SystemRecovery);
-                            bool updatestatus1 = IncidentEntry.InsertIncident("Lane Open", "1", (int)CRIMSIncidents.AdminPerformAction, false, 0, downtimestatus.laneid.ToString());
+                            IncidentEntry.InsertIncident("Lane Open", downtimestatus.laneid.ToString(), (int)CRIMSIncidents.SystemRecovery);
+                            IncidentEntry.InsertIncident("Lane Open", "1", (int)CRIMSIncidents.AdminPerformAction, false, 0, downtimestatus.laneid.ToString());
                         }
                     }
                     else //Then add new item to the list
@@ -360,8 +353,8 @@ namespace RalleLor.CRIMS.Server
                             {
                                 if ((DateTime.Now - obj.time).TotalMinutes > Configlanedowntime)
                                 {
-                                    bool updatestatus = IncidentEntry.InsertIncident("Lane Close", obj.laneid.ToString(), (int)CRIMSIncidents.SystemFault);
-                                    bool updatestatus1 = IncidentEntry.InsertIncident("Lane Close", "1", (int)CRIMSIncidents.AdminPerformAction, true, 0, obj.laneid.ToString());
+                                    IncidentEntry.InsertIncident("Lane Close", obj.laneid.ToString(), (int)CRIMSIncidents.SystemFault);
+                                    IncidentEntry.InsertIncident("Lane Close", "1", (int)CRIMSIncidents.AdminPerformAction, true, 0, obj.laneid.ToString());
                                     
                                     obj.status = false;
                                 }
